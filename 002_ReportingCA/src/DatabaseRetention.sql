@@ -1,0 +1,2 @@
+USE [%2XReportingDBName%]
+GO
