@@ -94,14 +94,16 @@ namespace ReportServer
                 lock (Items)
                     response = new XElement(Rs + (request.Name.LocalName + "Response"), Serve(request));
             }
-            catch (Fault fault)
+            catch (Exception e)
             {
+                // A request that this stand-in can't read is a fault too, not the end of the server.
+                string code = e is Fault ? ((Fault)e).Code : "rsInternalError";
                 status = 500;
                 response = new XElement(Soap + "Fault",
                     new XElement("faultcode", "soap:Client"),
-                    new XElement("faultstring", fault.Message),
-                    new XElement("detail", new XElement(RsError + "ErrorCode", fault.Code), new XElement(RsError + "Message", fault.Message)));
-                Console.WriteLine("  fault {0}: {1}", fault.Code, fault.Message);
+                    new XElement("faultstring", e.Message),
+                    new XElement("detail", new XElement(RsError + "ErrorCode", code), new XElement(RsError + "Message", e.Message)));
+                Console.WriteLine("  fault {0}: {1}", code, e.Message);
             }
             byte[] body = Encoding.UTF8.GetBytes(new XDocument(new XElement(Soap + "Envelope", new XAttribute(XNamespace.Xmlns + "soap", Soap), new XElement(Soap + "Body", response))).ToString());
             context.Response.StatusCode = status;
