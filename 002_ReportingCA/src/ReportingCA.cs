@@ -58,13 +58,13 @@ namespace ReportingCA
         }
 
         /// <summary>
-        /// msg is a composite format string filled from msgList, so literal braces in a resource
-        /// string have to be doubled.
+        /// msg is a composite format string filled from msgList when msgList is given; without it,
+        /// msg is shown as it is, braces included.
         /// </summary>
         private static void DisplayError(Session session, String msg, params object[] msgList)
         {
             Record record = new Record();
-            record.FormatString = String.Format(msg, msgList);
+            record.FormatString = msgList.Length > 0 ? String.Format(msg, msgList) : msg;
             // The MessageBox icon and button values are ORed into the InstallMessage type so that
             // the installer UI shows an error icon and an OK button.
             session.Message(InstallMessage.Error | (InstallMessage)MessageBoxIcon.Error | (InstallMessage)MessageBoxButtons.OK, record);
