@@ -422,46 +422,49 @@ namespace ReportingCA
                     string DBRetentionScriptFileName = "DatabaseRetention.sql";
 
                     Logging.LogEx(LogLevel.Verbose, true, 0x27, 0, "Creating connection...");
-                    SqlConnection SqlRepsConnection = new SqlConnection(SQLRepsConnectionString);
-                    Logging.LogEx(LogLevel.Verbose, true, 0x27, 0, "Connection created...");
-                    SqlRepsConnection.Open();
-                    Logging.LogEx(LogLevel.Verbose, true, 0x27, 0, "Executing New Database script: {0}", DBCreateScriptFileName);
-                    FileInfo dbCreateScript = new FileInfo(SetupLoc + "\\" + DBCreateScriptFileName);
-                    string dbCreateScriptText = dbCreateScript.OpenText().ReadToEnd();
-                    // Every script carries the %2XReportingDBName% token, which is replaced with
-                    // the fixed database name before it runs.
-                    dbCreateScriptText = dbCreateScriptText.Replace("%2XReportingDBName%", "RASReporting");
-                    if (!helpers.executeScript(SqlRepsConnection, dbCreateScriptText))
+                    using (SqlConnection SqlRepsConnection = new SqlConnection(SQLRepsConnectionString))
                     {
-                        throw new Exception("Failed to Create Database");
-                    }
-                    dbCreateScript.OpenText().Close();
-                    Logging.LogEx(LogLevel.Verbose, true, 0x27, 0, "Executing New SPs script: {0}", DBQueriesScriptFileName);
-                    dbCreateScript = new FileInfo(SetupLoc + "\\" + DBQueriesScriptFileName);
-                    dbCreateScriptText = dbCreateScript.OpenText().ReadToEnd();
-                    dbCreateScriptText = dbCreateScriptText.Replace("%2XReportingDBName%", "RASReporting");
-                    if (!helpers.executeScript(SqlRepsConnection, dbCreateScriptText))
-                    {
-                        throw new Exception("Failed to Create Stored Procedures");
-                    }
-                    dbCreateScript.OpenText().Close();
-                    Logging.LogEx(LogLevel.Verbose, true, 0x27, 0, "Executing New Database Retention script: {0}", DBRetentionScriptFileName);
-                    dbCreateScript = new FileInfo(SetupLoc + "\\" + DBRetentionScriptFileName);
-                    dbCreateScriptText = dbCreateScript.OpenText().ReadToEnd();
-                    dbCreateScriptText = dbCreateScriptText.Replace("%2XReportingDBName%", "RASReporting");
-                    if (!helpers.executeScript(SqlRepsConnection, dbCreateScriptText))
-                    {
-                        throw new Exception("Failed to Create Database Retention Stored Procedure");
-                    }
-                    dbCreateScript.OpenText().Close();
+                        Logging.LogEx(LogLevel.Verbose, true, 0x27, 0, "Connection created...");
+                        SqlRepsConnection.Open();
+                        Logging.LogEx(LogLevel.Verbose, true, 0x27, 0, "Executing New Database script: {0}", DBCreateScriptFileName);
+                        FileInfo dbCreateScript = new FileInfo(SetupLoc + "\\" + DBCreateScriptFileName);
+                        string dbCreateScriptText;
+                        using (StreamReader dbCreateScriptReader = dbCreateScript.OpenText())
+                            dbCreateScriptText = dbCreateScriptReader.ReadToEnd();
+                        // Every script carries the %2XReportingDBName% token, which is replaced with
+                        // the fixed database name before it runs.
+                        dbCreateScriptText = dbCreateScriptText.Replace("%2XReportingDBName%", "RASReporting");
+                        if (!helpers.executeScript(SqlRepsConnection, dbCreateScriptText))
+                        {
+                            throw new Exception("Failed to Create Database");
+                        }
+                        Logging.LogEx(LogLevel.Verbose, true, 0x27, 0, "Executing New SPs script: {0}", DBQueriesScriptFileName);
+                        dbCreateScript = new FileInfo(SetupLoc + "\\" + DBQueriesScriptFileName);
+                        using (StreamReader dbCreateScriptReader = dbCreateScript.OpenText())
+                            dbCreateScriptText = dbCreateScriptReader.ReadToEnd();
+                        dbCreateScriptText = dbCreateScriptText.Replace("%2XReportingDBName%", "RASReporting");
+                        if (!helpers.executeScript(SqlRepsConnection, dbCreateScriptText))
+                        {
+                            throw new Exception("Failed to Create Stored Procedures");
+                        }
+                        Logging.LogEx(LogLevel.Verbose, true, 0x27, 0, "Executing New Database Retention script: {0}", DBRetentionScriptFileName);
+                        dbCreateScript = new FileInfo(SetupLoc + "\\" + DBRetentionScriptFileName);
+                        using (StreamReader dbCreateScriptReader = dbCreateScript.OpenText())
+                            dbCreateScriptText = dbCreateScriptReader.ReadToEnd();
+                        dbCreateScriptText = dbCreateScriptText.Replace("%2XReportingDBName%", "RASReporting");
+                        if (!helpers.executeScript(SqlRepsConnection, dbCreateScriptText))
+                        {
+                            throw new Exception("Failed to Create Database Retention Stored Procedure");
+                        }
 
-                    // A permission failure is only logged. Creating the database still counts as
-                    // success.
-                    if (!helpers.SetUserPermissions(userName, SqlRepsConnection))
-                    {
-                        Logging.LogEx(LogLevel.Error, true, 0x27, 0, "There were some issues with setting permissions for: " + userName);
+                        // A permission failure is only logged. Creating the database still counts as
+                        // success.
+                        if (!helpers.SetUserPermissions(userName, SqlRepsConnection))
+                        {
+                            Logging.LogEx(LogLevel.Error, true, 0x27, 0, "There were some issues with setting permissions for: " + userName);
+                        }
+                        SqlRepsConnection.Close();
                     }
-                    SqlRepsConnection.Close();
                     Logging.LogEx(LogLevel.Verbose, true, 0x27, 0, "Database was created and set up Successfully");
                 }
                 catch (Exception e)
@@ -505,7 +508,9 @@ namespace ReportingCA
                             Logging.LogEx(LogLevel.Verbose, true, 0x27, 0, "Executing Database Upgrade Script: {0}", i + 1);
                             
                             FileInfo dbUpgradeScript = new FileInfo(string.Format("{0}\\ReportingUpgrade_v{1}.sql", SetupLoc, i + 1));
-                            string dbUpgradeScriptText = dbUpgradeScript.OpenText().ReadToEnd();
+                            string dbUpgradeScriptText;
+                            using (StreamReader dbUpgradeScriptReader = dbUpgradeScript.OpenText())
+                                dbUpgradeScriptText = dbUpgradeScriptReader.ReadToEnd();
                             dbUpgradeScriptText = dbUpgradeScriptText.Replace("%2XReportingDBName%", "RASReporting");
                             // An upgrade script that fails stops the loop, so later versions never
                             // run on top of a partial upgrade.
@@ -514,7 +519,6 @@ namespace ReportingCA
 
                                 throw new Exception("Failed to Upgrade Database to version " + (i + 1));
                             }
-                            dbUpgradeScript.OpenText().Close();
                         }
                         // When the viewing user has changed, the old database user and its login
                         // are removed before the new user is granted access. Failures here are
