@@ -748,19 +748,21 @@ namespace ReportingCA
                 try
                 {
                     Logging.LogEx(LogLevel.Verbose, 0x27, 0, "DELETING DATABASE");
-                    SqlConnection SqlRepsConnection = new SqlConnection(string.Format(@"Data Source=localhost\{0};Initial Catalog=RASReporting;Integrated Security=True;", dbInstanceName));
-                    SqlRepsConnection.Open();
-                    // Every session using RASReporting is killed first, because DROP DATABASE
-                    // fails while connections are open. USE [master] switches this connection off
-                    // RASReporting so that it does not block the drop itself.
-                    SqlCommand dropDBCmd = new SqlCommand("USE [master]; DECLARE @kill varchar(8000) = ''; SELECT @kill = @kill + 'kill ' + CONVERT(varchar(5), session_id) + ';' FROM sys.dm_exec_sessions WHERE database_id  = db_id('RASReporting') EXEC(@kill); DROP DATABASE [RASReporting];", SqlRepsConnection);
-                    dropDBCmd.ExecuteNonQuery();
-                    Logging.LogEx(LogLevel.Verbose, true, 0x27, 0, "Database deleted successfully.");
-                    if (!helpers.DeleteUserDBLogins(currentUserName, SqlRepsConnection))
+                    using (SqlConnection SqlRepsConnection = new SqlConnection(string.Format(@"Data Source=localhost\{0};Initial Catalog=RASReporting;Integrated Security=True;", dbInstanceName)))
                     {
-                        Logging.LogEx(LogLevel.Warning, true, 0x27, 0, "There might be some issues with deleting database login for: " + currentUserName);
+                        SqlRepsConnection.Open();
+                        // Every session using RASReporting is killed first, because DROP DATABASE
+                        // fails while connections are open. USE [master] switches this connection off
+                        // RASReporting so that it does not block the drop itself.
+                        SqlCommand dropDBCmd = new SqlCommand("USE [master]; DECLARE @kill varchar(8000) = ''; SELECT @kill = @kill + 'kill ' + CONVERT(varchar(5), session_id) + ';' FROM sys.dm_exec_sessions WHERE database_id  = db_id('RASReporting') EXEC(@kill); DROP DATABASE [RASReporting];", SqlRepsConnection);
+                        dropDBCmd.ExecuteNonQuery();
+                        Logging.LogEx(LogLevel.Verbose, true, 0x27, 0, "Database deleted successfully.");
+                        if (!helpers.DeleteUserDBLogins(currentUserName, SqlRepsConnection))
+                        {
+                            Logging.LogEx(LogLevel.Warning, true, 0x27, 0, "There might be some issues with deleting database login for: " + currentUserName);
+                        }
+                        SqlRepsConnection.Close();
                     }
-                    SqlRepsConnection.Close();
                 }
                 catch (Exception e)
                 {
