@@ -34,7 +34,7 @@ namespace ReportingCA
             ServiceController Sc = new ServiceController(serviceName);
             try
             {
-                int milliseconds = Environment.TickCount;
+                int startTicks = Environment.TickCount;
                 TimeSpan timeout = TimeSpan.FromMilliseconds(timeoutMilliseconds);
 
                 if (Sc.Status.Equals(ServiceControllerStatus.Running) || Sc.Status.Equals(ServiceControllerStatus.StartPending))
@@ -44,8 +44,8 @@ namespace ReportingCA
                 }
                 // The start wait gets only what the stop left of the budget. For example, with a
                 // budget of 180000 ms and a stop that took 30000 ms, the start may wait 150000 ms.
-                int milliseconds2 = Environment.TickCount;
-                timeout = TimeSpan.FromMilliseconds(timeoutMilliseconds - (milliseconds2 - milliseconds)); 
+                int stoppedTicks = Environment.TickCount;
+                timeout = TimeSpan.FromMilliseconds(timeoutMilliseconds - (stoppedTicks - startTicks)); 
                 Sc.Start();
                 Sc.WaitForStatus(ServiceControllerStatus.Running, timeout);
             }
@@ -106,9 +106,6 @@ namespace ReportingCA
             SetupHelpers helpers = new SetupHelpers();
             Logging.SetLoggingOptions("ReportingSetup.log", @"Software\Parallels\Setup\RASREPORTING");
             Logging.LogEx(LogLevel.Verbose, true, 0x27, 0, "IsAdmin");
-            CultureInfo ci = new CultureInfo(helpers.getLangCode(session["SETUPLANGUAGE"]));
-
-            string Resource_IsAdmin = Resource.ResourceManager.GetString("CAe_isAdmin", ci);
 
             //check if setup is running as administrator and start elevated setup is not - then abort if new elevated setup is not running.
             if (!helpers.IsAdministrator())
@@ -503,7 +500,7 @@ namespace ReportingCA
                         // Scripts run in ascending order, one per missing version. From version 4
                         // this runs ReportingUpgrade_v5.sql and then v6. From version 6 or higher
                         // nothing runs.
-                        for (int i = currentDBVersion; i < 6; i++)
+                        for (int i = currentDBVersion; i < ReportingSSRS.Constants.LATESTDBVERSION; i++)
                         {
                             Logging.LogEx(LogLevel.Verbose, true, 0x27, 0, "Executing Database Upgrade Script: {0}", i + 1);
                             
